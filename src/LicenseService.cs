@@ -11,7 +11,9 @@ namespace VideoOverlay;
 /// </summary>
 internal sealed class LicenseService
 {
-    private const string FirebaseDbBase =
+    // VIDEOOVERLAY_LICENSE_DB_URL points the check at another server, e.g. the stand-in in stubs/.
+    private static readonly string FirebaseDbBase =
+        Environment.GetEnvironmentVariable("VIDEOOVERLAY_LICENSE_DB_URL") ??
         "https://license-db.example";
 
     private static readonly string TokenCachePath =
