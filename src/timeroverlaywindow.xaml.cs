@@ -26,8 +26,8 @@ public partial class TimerOverlayWindow : Window
     [DllImport("user32.dll")]
     private static extern int SetWindowLong(IntPtr hwnd, int nIndex, int dwNewLong);
     /// <summary>
-    /// Time moves by a fixed 100 ms per tick, so the display is the tick count times 100 ms, not
-    /// wall-clock time.
+    /// Ticks only refresh the display: each tick moves the time by the clock's time since the
+    /// previous tick, since a DispatcherTimer tick comes late, never early.
     /// </summary>
     private readonly DispatcherTimer _timer = new()
     {
@@ -35,6 +35,7 @@ public partial class TimerOverlayWindow : Window
     };
 
     private bool _isRunning;
+    private DateTime _lastTickUtc;
     private TimerMode _mode = TimerMode.Stopwatch;
     private TimeSpan _elapsed = TimeSpan.Zero;
     /// <summary>
@@ -87,6 +88,7 @@ public partial class TimerOverlayWindow : Window
     public void Start()
     {
         _isRunning = true;
+        _lastTickUtc = DateTime.UtcNow;
         _timer.Start();
     }
 
@@ -106,13 +108,16 @@ public partial class TimerOverlayWindow : Window
 
     private void Timer_Tick(object? sender, EventArgs e)
     {
+        var now = DateTime.UtcNow;
+        var step = now - _lastTickUtc;
+        _lastTickUtc = now;
         if (_mode == TimerMode.Stopwatch)
         {
-            _elapsed = _elapsed.Add(TimeSpan.FromMilliseconds(100));
+            _elapsed = _elapsed.Add(step);
         }
         else
         {
-            _elapsed = _elapsed.Subtract(TimeSpan.FromMilliseconds(100));
+            _elapsed = _elapsed.Subtract(step);
             // Clamps at zero and pauses, so Start at zero stops on the next tick.
             if (_elapsed <= TimeSpan.Zero)
             {
