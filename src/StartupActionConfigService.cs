@@ -104,7 +104,7 @@ namespace VideoOverlay
 
             // Any other enum value, including an undefined number from a hand-edited file, drops
             // the entry.
-            return item.Type == StartupActionType.File || item.Type == StartupActionType.WebLink;
+            return item.Type == StartupActionType.AppOrShortcut || item.Type == StartupActionType.WebLink;
         }
 
         /// <summary>

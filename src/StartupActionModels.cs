@@ -1,3 +1,5 @@
+using System.ComponentModel;
+
 namespace VideoOverlay
 {
     /// <summary>
@@ -16,5 +18,38 @@ namespace VideoOverlay
     {
         Stopwatch = 0,
         Countdown = 1
+    }
+
+    /// <summary>
+    /// Each property raises PropertyChanged, so StartupConfigWindow saves on every edit.
+    /// </summary>
+    public sealed class StartupActionItem : INotifyPropertyChanged
+    {
+        private bool _isEnabled;
+        private StartupActionType _type;
+        private string _target = string.Empty;
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        public bool IsEnabled
+        {
+            get => _isEnabled;
+            set { _isEnabled = value; OnPropertyChanged(nameof(IsEnabled)); }
+        }
+
+        public StartupActionType Type
+        {
+            get => _type;
+            set { _type = value; OnPropertyChanged(nameof(Type)); }
+        }
+
+        public string Target
+        {
+            get => _target;
+            set { _target = value; OnPropertyChanged(nameof(Target)); }
+        }
+
+        private void OnPropertyChanged(string propertyName) =>
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 }

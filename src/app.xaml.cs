@@ -21,6 +21,7 @@ namespace VideoOverlay
 
             var main = new MainWindow();
             MainWindow = main;
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
             main.Show();
         }
 
