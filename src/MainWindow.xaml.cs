@@ -89,9 +89,10 @@ public partial class MainWindow : Window
 
     private async Task OpenWebAsync(string url)
     {
-        if (_webOverlay is null)
+        var overlay = _webOverlay;
+        if (overlay is null)
         {
-            var overlay = new WebOverlayWindow(this);
+            overlay = new WebOverlayWindow(this);
             overlay.CurrentUrlChanged += WebOverlay_CurrentUrlChanged;
             overlay.Closed += (_, _) =>
             {
@@ -102,10 +103,9 @@ public partial class MainWindow : Window
             _webOverlay = overlay;
         }
 
-        var current = _webOverlay;
         SyncWebOverlayBounds();
-        current.Show();
-        var (ok, errorMessage) = await current.NavigateAsync(url, null, UserDataPaths.WebViewDataPath);
+        overlay.Show();
+        var (ok, errorMessage) = await overlay.NavigateAsync(url, null, UserDataPaths.WebViewDataPath);
         if (!ok)
         {
             MessageBox.Show(errorMessage, Caption, MessageBoxButton.OK, MessageBoxImage.Warning);
