@@ -22,17 +22,22 @@ namespace VideoOverlay
         private static readonly string FilePath = Path.Combine(UserDataPaths.DataRootPath, "web-bookmarks.json");
 
         /// <summary>
-        /// A missing, unreadable or malformed file gives an empty list. The next Save then replaces
-        /// the file's contents.
+        /// A missing, unreadable or malformed file gives an empty list.
         /// </summary>
-        public static List<WebBookmark> Load()
+        public static List<WebBookmark> Load() => ReadFile() ?? [];
+
+        /// <summary>
+        /// Null when the file is there but can't be read or parsed (locked, or partly written), so
+        /// Add and Remove leave it as it is instead of replacing every bookmark in it.
+        /// </summary>
+        private static List<WebBookmark>? ReadFile()
         {
             try
             {
                 if (!File.Exists(FilePath)) return [];
                 return JsonSerializer.Deserialize<List<WebBookmark>>(File.ReadAllText(FilePath), JsonOpts) ?? [];
             }
-            catch { return []; }
+            catch { return null; }
         }
 
         public static void Save(List<WebBookmark> bookmarks)
@@ -46,20 +51,21 @@ namespace VideoOverlay
         }
 
         /// <summary>
-        /// Each call reloads and rewrites the whole file. A URL already present in any letter case
-        /// is ignored, and the first title is kept.
+        /// Each call reloads and rewrites the whole file, unless it can't be read. A URL already
+        /// present in any letter case is ignored, and the first title is kept.
         /// </summary>
         public static void Add(string title, string url)
         {
-            var list = Load();
-            if (list.Any(b => string.Equals(b.Url, url, StringComparison.OrdinalIgnoreCase))) return;
+            var list = ReadFile();
+            if (list is null || list.Any(b => string.Equals(b.Url, url, StringComparison.OrdinalIgnoreCase))) return;
             list.Add(new WebBookmark { Title = title, Url = url });
             Save(list);
         }
 
         public static void Remove(string url)
         {
-            var list = Load();
+            var list = ReadFile();
+            if (list is null) return;
             // Removes every entry whose URL matches ignoring case, not just the first one.
             list.RemoveAll(b => string.Equals(b.Url, url, StringComparison.OrdinalIgnoreCase));
             Save(list);

@@ -18,6 +18,7 @@ namespace VideoOverlay
         private bool _hasSavedFrame;
         private Thickness _savedBorderThickness;
         private CornerRadius _savedCornerRadius;
+        private Thickness _savedPadding;
 
         private string? _currentUrl;
         private bool _suppressHostClose;
@@ -133,10 +134,12 @@ namespace VideoOverlay
             {
                 _savedBorderThickness = MainBorder.BorderThickness;
                 _savedCornerRadius = MainBorder.CornerRadius;
+                _savedPadding = MainBorder.Padding;
                 _hasSavedFrame = true;
 
                 MainBorder.BorderThickness = new Thickness(0);
                 MainBorder.CornerRadius = new CornerRadius(0);
+                MainBorder.Padding = new Thickness(0);
                 return;
             }
 
@@ -145,6 +148,7 @@ namespace VideoOverlay
             {
                 MainBorder.BorderThickness = _savedBorderThickness;
                 MainBorder.CornerRadius = _savedCornerRadius;
+                MainBorder.Padding = _savedPadding;
             }
         }
 
