@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
-using Microsoft.Web.WebView2.Core;
 using System.Windows.Interop;
 using System.Windows.Threading;
 
@@ -131,10 +130,9 @@ public partial class TimerOverlayWindow : Window
 
     private void UpdateDisplay()
     {
-        var value = _mode == TimerMode.Stopwatch ? _elapsed : _elapsed;
         // TotalHours is cast so hours go past 23, e.g. 25h30m shows "25:30:00". Tenths are not
         // shown.
-        TimerDisplay.Text = $"{(int)value.TotalHours:D2}:{value.Minutes:D2}:{value.Seconds:D2}";
+        TimerDisplay.Text = $"{(int)_elapsed.TotalHours:D2}:{_elapsed.Minutes:D2}:{_elapsed.Seconds:D2}";
     }
 
     private void ApplyInteractionMode()
