@@ -196,7 +196,7 @@ namespace VideoOverlay
                 var text = item.GetString();
                 if (!string.IsNullOrWhiteSpace(text))
                 {
-                    list.Add(text!.Trim());
+                    list.Add(text.Trim());
                 }
             }
 
