@@ -26,10 +26,6 @@ namespace VideoOverlay
 
         internal static string WebViewSettingsPath => Path.Combine(DataRootPath, "webview-settings.json");
 
-        /// <summary>
-        /// This resolves to the same file that WebBookmarkStore builds from DataRootPath. Both must
-        /// be kept in step if either changes.
-        /// </summary>
         internal static string WebBookmarksPath => Path.Combine(DataRootPath, "web-bookmarks.json");
 
         /// <summary>

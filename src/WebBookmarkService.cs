@@ -15,11 +15,8 @@ namespace VideoOverlay
 
     internal static class WebBookmarkStore
     {
-        /// <summary>
-        /// Keep this path equal to UserDataPaths.WebBookmarksPath.
-        /// </summary>
         private static readonly JsonSerializerOptions JsonOpts = new () { WriteIndented = true };
-        private static readonly string FilePath = Path.Combine(UserDataPaths.DataRootPath, "web-bookmarks.json");
+        private static readonly string FilePath = UserDataPaths.WebBookmarksPath;
 
         /// <summary>
         /// A missing, unreadable or malformed file gives an empty list.
