@@ -21,6 +21,7 @@ public partial class MainWindow : Window
     private WebOverlayWindow? _webOverlay;
     private TimerOverlayWindow? _timerOverlay;
     private WebOverlayPreferences _preferences = new();
+    private readonly UpdateService _updateService = new(ApplicationInfo.UpdateManifestUrl);
 
     public MainWindow()
     {
@@ -281,7 +282,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task CheckForUpdateAsync(bool silent)
     {
-        var result = await new UpdateService(ApplicationInfo.UpdateManifestUrl).CheckForUpdateAsync();
+        var result = await _updateService.CheckForUpdateAsync();
         switch (result.Status)
         {
             case UpdateCheckStatus.UpToDate:
